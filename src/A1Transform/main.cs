@@ -513,7 +513,7 @@ namespace A1Transform {
                                         break;
                                     }
                                     else {
-                                        this._isc.Post((object a) => {
+                                        this._isc.Send((object a) => {
                                             this.BusAddressUpDown.Value++;
                                         }, null);
                                     }

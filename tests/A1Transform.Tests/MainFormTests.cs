@@ -1,0 +1,118 @@
+namespace A1Transform {
+    using System;
+    using System.IO;
+    using System.Linq;
+    using System.Net;
+    using System.Reflection;
+    using System.Threading;
+    using System.Windows.Forms;
+    using NUnit.Framework;
+
+    [TestFixture]
+    public class MainFormTests {
+
+        private Form _form;
+        private Hub _hub;
+
+        [SetUp]
+        public void Open() {
+            this._form = (Form)Activator.CreateInstance(Type.GetType("A1Transform.MainForm, A1Transform", true), true);
+            this._form.Show();
+        }
+
+        [TearDown]
+        public void Close() {
+            this._form.Close();
+            if (this._hub != null) {
+                this._hub.Stop();
+            }
+        }
+
+        private T Get<T>(string name) {
+            return (T)this._form.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(this._form);
+        }
+
+        private string Status {
+            get { return this.Get<ToolStripStatusLabel>("toolStripStatusLabel1").Text; }
+        }
+
+        private void PumpUntil(Func<bool> done, int seconds) {
+            DateTime end = DateTime.Now.AddSeconds(seconds);
+            while (!done()) {
+                Assert.Less(DateTime.Now, end, "timed out; status: " + this.Status);
+                Application.DoEvents();
+                Thread.Sleep(10);
+            }
+        }
+
+        // A firmware file: 3-byte load address 0, program address and size at 57..63, the bytes
+        // 253 and 254 (the passport's address and type once written at 0), a last byte that
+        // makes the sum 0 mod 256.
+        private static byte[] Image(int length, byte address, byte type) {
+            byte[] image = new byte[length];
+            for (int i = 0; i < length; i++) {
+                image[i] = (byte)(i * 7);
+            }
+            image[57] = image[58] = image[59] = 0;
+            BitConverter.GetBytes((ushort)100).CopyTo(image, 60);
+            BitConverter.GetBytes((ushort)(length - 165)).CopyTo(image, 62);
+            image[253] = address;
+            image[254] = type;
+            image[length - 1] = 0;
+            image[length - 1] = (byte)-image.Sum(b => b);
+            return image;
+        }
+
+        private void Choose(byte[] image) {
+            string file = Path.Combine(Path.GetTempPath(), "a1-" + image.Length + ".bin");
+            File.WriteAllBytes(file, image);
+            this.Get<OpenFileDialog>("FD").FileName = file;
+            this._form.GetType().GetMethod("LoadProgram", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(this._form, null);
+            this.PumpUntil(() => this.Status != "Проверка программы...", 5);
+        }
+
+        private string Run(byte start, byte device, byte address, int length) {
+            this._hub = new Hub(device, 113);
+            this._hub.Start();
+            this.Choose(Image(length, address, 112));
+            this.Get<TextBox>("IPTextBox").Text = "127.0.0.1";
+            this.Get<NumericUpDown>("BusAddressUpDown").Value = start;
+            this.Get<Button>("button2").PerformClick();
+            Label result = this.Get<Label>("label4");
+            this.PumpUntil(() => result.Text.EndsWith(".") && !result.Text.StartsWith("Кратко") && this.Get<Button>("button2").Text == "Найти...", 180);
+            return result.Text;
+        }
+
+        [Test]
+        public void ChosenImageIsTaken() {
+            this.Choose(Image(300, 1, 112));
+            Assert.AreEqual("Программа выбрана.", this.Status);
+            Assert.AreEqual("a1-300.bin", this.Get<TextBox>("textBox2").Text);
+            Assert.IsTrue(this.Get<GroupBox>("HardwareUIBlock").Enabled);
+        }
+
+        [Test]
+        public void DamagedImageIsRefused() {
+            byte[] badsum = Image(300, 1, 112);
+            badsum[100]++;
+            byte[] badlength = Image(301, 1, 112);
+            badlength[62]++;
+            badlength[300]--;
+            foreach (byte[] image in new[] { badsum, badlength }) {
+                this.Choose(Image(300, 1, 112));
+                this.Choose(image);
+                Assert.AreEqual(new InvalidDataException().Message, this.Status);
+                Assert.AreEqual(string.Empty, this.Get<TextBox>("textBox2").Text);
+                Assert.IsFalse(this.Get<GroupBox>("HardwareUIBlock").Enabled);
+            }
+        }
+
+        [Test]
+        public void FoundDeviceIsTransformed() {
+            byte[] image = Image(320, 3, 112);
+            Assert.AreEqual("Трансформирован в A1D, адрес 3.", this.Run(2, 3, 3, 320));
+            Assert.AreEqual("Операция выполнена.", this.Status);
+            CollectionAssert.AreEqual(image.Take(319), this._hub.Memory.Take(319));
+        }
+    }
+}
