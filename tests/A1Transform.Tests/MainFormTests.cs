@@ -54,8 +54,8 @@ namespace A1Transform {
                 image[i] = (byte)(i * 7);
             }
             image[57] = image[58] = image[59] = 0;
-            BitConverter.GetBytes((ushort)100).CopyTo(image, 60);
-            BitConverter.GetBytes((ushort)(length - 165)).CopyTo(image, 62);
+            BitConverter.GetBytes((ushort)(length - 65 - length / 2)).CopyTo(image, 60);
+            BitConverter.GetBytes((ushort)(length / 2)).CopyTo(image, 62);
             image[253] = address;
             image[254] = type;
             image[length - 1] = 0;
@@ -75,6 +75,7 @@ namespace A1Transform {
             this._hub = new Hub(device, 113);
             this._hub.Start();
             this.Choose(Image(length, address, 112));
+            Assert.AreEqual("Программа выбрана.", this.Status);
             this.Get<TextBox>("IPTextBox").Text = "127.0.0.1";
             this.Get<NumericUpDown>("BusAddressUpDown").Value = start;
             this.Get<Button>("button2").PerformClick();
@@ -113,6 +114,87 @@ namespace A1Transform {
             Assert.AreEqual("Трансформирован в A1D, адрес 3.", this.Run(2, 3, 3, 320));
             Assert.AreEqual("Операция выполнена.", this.Status);
             CollectionAssert.AreEqual(image.Take(319), this._hub.Memory.Take(319));
+        }
+
+        [Test]
+        public void DeviceAtZeroIsReanimated() {
+            CheckBox reanimate = this.Get<CheckBox>("ReanimateCheckBox");
+            reanimate.Checked = true;
+            Assert.AreEqual("Реанимирован A1D, адрес 5.", this.Run(0, 0, 5, 320));
+        }
+
+        [Test]
+        public void ReanimationLocksAddressZeroUnlessShiftHeld() {
+            NumericUpDown address = this.Get<NumericUpDown>("BusAddressUpDown");
+            CheckBox reanimate = this.Get<CheckBox>("ReanimateCheckBox");
+            this.Choose(Image(300, 1, 112));
+            address.Value = 7;
+            reanimate.Checked = true;
+            Assert.AreEqual(0, address.Value);
+            Assert.IsFalse(address.Enabled);
+            reanimate.Checked = false;
+            Assert.AreEqual(1, address.Minimum);
+            Assert.AreEqual(1, address.Value);
+            Assert.IsTrue(address.Enabled);
+            this._form.GetType().GetMethod("MainForm_KeyDown", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(this._form, new object[] { this._form, new KeyEventArgs(Keys.ShiftKey) });
+            reanimate.Checked = true;
+            Assert.AreEqual(0, address.Value);
+            Assert.IsTrue(address.Enabled);
+        }
+
+        [Test]
+        public void RefusedBlockRestoresPassport() {
+            Assert.AreEqual("Сбой трансформации.", this.Run(3, 3, 3, 66000));
+            Assert.AreEqual(113, this._hub.Memory[254]);
+            Assert.AreEqual(3, this._hub.Memory[253]);
+            Assert.AreEqual(Image(66000, 3, 112)[65535], this._hub.Memory[65535]);
+        }
+
+        private void Search(byte start) {
+            this._hub = new Hub(3, 113);
+            this._hub.Start();
+            this.Choose(Image(320, 3, 112));
+            this.Get<TextBox>("IPTextBox").Text = "127.0.0.1";
+            this.Get<NumericUpDown>("BusAddressUpDown").Value = start;
+            this.Get<Button>("button2").PerformClick();
+            DateTime probing = DateTime.Now.AddSeconds(1);
+            this.PumpUntil(() => DateTime.Now > probing, 2);
+        }
+
+        [Test]
+        public void AbortStopsSearch() {
+            this.Search(1);
+            Button button2 = this.Get<Button>("button2");
+            Assert.AreEqual("Прервать", button2.Text);
+            button2.PerformClick();
+            this.PumpUntil(() => button2.Text == "Найти..." && button2.Enabled, 15);
+            Assert.IsTrue(this.Get<TextBox>("IPTextBox").Enabled && this.Get<Button>("button1").Enabled);
+            Assert.IsTrue(this.Get<NumericUpDown>("BusAddressUpDown").Enabled && this.Get<CheckBox>("ReanimateCheckBox").Enabled);
+            Assert.AreEqual(2, this.Get<NumericUpDown>("BusAddressUpDown").Value);
+        }
+
+        [Test]
+        public void ClosingStopsSearch() {
+            this.Search(2);
+            this._form.Close();
+            DateTime end = DateTime.Now.AddSeconds(10);
+            this.PumpUntil(() => DateTime.Now > end, 11);
+            Assert.AreEqual(-1, this.Get<int>("_curraddr"), "the device at the next address was found");
+        }
+
+        [Test]
+        public void IPAddressIsReadFromBox() {
+            this.Choose(Image(320, 3, 112));
+            TextBox ip = this.Get<TextBox>("IPTextBox");
+            ip.Focus();
+            ip.Text = "127,0,0,1";
+            this.Get<Button>("button2").Focus();
+            Assert.AreEqual("127.0.0.1", ip.Text);
+            ip.Text = "адрес";
+            this.Get<Button>("button2").PerformClick();
+            this.PumpUntil(() => this.Get<Button>("button2").Text == "Найти...", 5);
+            Assert.AreEqual(Assert.Throws<FormatException>(() => IPAddress.Parse("адрес")).Message, this.Status);
+            Assert.IsTrue(ip.Enabled && this.Get<Button>("button1").Enabled && this.Get<Button>("button2").Enabled);
         }
     }
 }
