@@ -512,7 +512,7 @@ namespace A1Transform {
                                     if (this.BusAddressUpDown.Value > 254) {
                                         break;
                                     }
-                                    else {
+                                    else if (this._searchallowed) {
                                         this._isc.Send((object a) => {
                                             this.BusAddressUpDown.Value++;
                                         }, null);

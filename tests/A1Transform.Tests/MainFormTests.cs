@@ -170,7 +170,7 @@ namespace A1Transform {
             this.PumpUntil(() => button2.Text == "Найти..." && button2.Enabled, 15);
             Assert.IsTrue(this.Get<TextBox>("IPTextBox").Enabled && this.Get<Button>("button1").Enabled);
             Assert.IsTrue(this.Get<NumericUpDown>("BusAddressUpDown").Enabled && this.Get<CheckBox>("ReanimateCheckBox").Enabled);
-            Assert.AreEqual(2, this.Get<NumericUpDown>("BusAddressUpDown").Value);
+            Assert.AreEqual(1, this.Get<NumericUpDown>("BusAddressUpDown").Value);
         }
 
         [Test]
