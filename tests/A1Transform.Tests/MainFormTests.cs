@@ -46,9 +46,9 @@ namespace A1Transform {
         }
 
         // A firmware file: 3-byte load address 0, program address and size at 57..63, the bytes
-        // 253 and 254 (the passport's address and type once written at 0), a last byte that
+        // 253 and 254 (the passport's address and type A1D once written at 0), a last byte that
         // makes the sum 0 mod 256.
-        private static byte[] Image(int length, byte address, byte type) {
+        private static byte[] Image(int length, byte address) {
             byte[] image = new byte[length];
             for (int i = 0; i < length; i++) {
                 image[i] = (byte)(i * 7);
@@ -57,7 +57,7 @@ namespace A1Transform {
             BitConverter.GetBytes((ushort)(length - 65 - length / 2)).CopyTo(image, 60);
             BitConverter.GetBytes((ushort)(length / 2)).CopyTo(image, 62);
             image[253] = address;
-            image[254] = type;
+            image[254] = 112;
             image[length - 1] = 0;
             image[length - 1] = (byte)-image.Sum(b => b);
             return image;
@@ -74,7 +74,7 @@ namespace A1Transform {
         private string Run(byte start, byte device, byte address, int length) {
             this._hub = new Hub(device, 113);
             this._hub.Start();
-            this.Choose(Image(length, address, 112));
+            this.Choose(Image(length, address));
             Assert.AreEqual("Программа выбрана.", this.Status);
             this.Get<TextBox>("IPTextBox").Text = "127.0.0.1";
             this.Get<NumericUpDown>("BusAddressUpDown").Value = start;
@@ -86,7 +86,7 @@ namespace A1Transform {
 
         [Test]
         public void ChosenImageIsTaken() {
-            this.Choose(Image(300, 1, 112));
+            this.Choose(Image(300, 1));
             Assert.AreEqual("Программа выбрана.", this.Status);
             Assert.AreEqual("a1-300.bin", this.Get<TextBox>("textBox2").Text);
             Assert.IsTrue(this.Get<GroupBox>("HardwareUIBlock").Enabled);
@@ -94,13 +94,13 @@ namespace A1Transform {
 
         [Test]
         public void DamagedImageIsRefused() {
-            byte[] badsum = Image(300, 1, 112);
+            byte[] badsum = Image(300, 1);
             badsum[100]++;
-            byte[] badlength = Image(301, 1, 112);
+            byte[] badlength = Image(301, 1);
             badlength[62]++;
             badlength[300]--;
             foreach (byte[] image in new[] { badsum, badlength }) {
-                this.Choose(Image(300, 1, 112));
+                this.Choose(Image(300, 1));
                 this.Choose(image);
                 Assert.AreEqual(new InvalidDataException().Message, this.Status);
                 Assert.AreEqual(string.Empty, this.Get<TextBox>("textBox2").Text);
@@ -110,7 +110,7 @@ namespace A1Transform {
 
         [Test]
         public void FoundDeviceIsTransformed() {
-            byte[] image = Image(320, 3, 112);
+            byte[] image = Image(320, 3);
             Assert.AreEqual("Трансформирован в A1D, адрес 3.", this.Run(2, 3, 3, 320));
             Assert.AreEqual("Операция выполнена.", this.Status);
             CollectionAssert.AreEqual(image.Take(319), this._hub.Memory.Take(319));
@@ -127,7 +127,7 @@ namespace A1Transform {
         public void ReanimationLocksAddressZeroUnlessShiftHeld() {
             NumericUpDown address = this.Get<NumericUpDown>("BusAddressUpDown");
             CheckBox reanimate = this.Get<CheckBox>("ReanimateCheckBox");
-            this.Choose(Image(300, 1, 112));
+            this.Choose(Image(300, 1));
             address.Value = 7;
             reanimate.Checked = true;
             Assert.AreEqual(0, address.Value);
@@ -147,13 +147,13 @@ namespace A1Transform {
             Assert.AreEqual("Сбой трансформации.", this.Run(3, 3, 3, 66000));
             Assert.AreEqual(113, this._hub.Memory[254]);
             Assert.AreEqual(3, this._hub.Memory[253]);
-            Assert.AreEqual(Image(66000, 3, 112)[65535], this._hub.Memory[65535]);
+            Assert.AreEqual(Image(66000, 3)[65535], this._hub.Memory[65535]);
         }
 
         private void Search(byte start) {
             this._hub = new Hub(3, 113);
             this._hub.Start();
-            this.Choose(Image(320, 3, 112));
+            this.Choose(Image(320, 3));
             this.Get<TextBox>("IPTextBox").Text = "127.0.0.1";
             this.Get<NumericUpDown>("BusAddressUpDown").Value = start;
             this.Get<Button>("button2").PerformClick();
@@ -184,7 +184,7 @@ namespace A1Transform {
 
         [Test]
         public void IPAddressIsReadFromBox() {
-            this.Choose(Image(320, 3, 112));
+            this.Choose(Image(320, 3));
             TextBox ip = this.Get<TextBox>("IPTextBox");
             ip.Focus();
             ip.Text = "127,0,0,1";
