@@ -423,7 +423,7 @@ namespace A1Transform {
             int n = 0;
             byte[] ran = null;
             List<byte[]> tt = new List<byte[]>();
-            while (n < rb.Length) {
+            while (rb != null && n < rb.Length) {
                 if (((rb[n] == 0x41) || (rb[n] == 0x43) || (rb[n] == 0x4E)) && (n + 3 < rb.Length)) {
                     int psize = BitConverter.ToUInt16(rb, n + 1);
                     if (psize + n + 2 < rb.Length) {
@@ -807,7 +807,7 @@ namespace A1Transform {
                                                             if ((packet[6] == 0x04) || (packet[6] == 0x05)) {
                                                                 this._eventwait = false;
                                                                 if (packet[6] == 0x05) {
-                                                                    throw new InvalidOperationException();
+                                                                    throw new InvalidDataException();
                                                                 }
                                                                 this._isc.Post((object a) => {
                                                                     this.PB.PerformStep();
@@ -830,7 +830,7 @@ namespace A1Transform {
                                                 throw new InvalidOperationException();
                                             }
                                         }
-                                        catch {
+                                        catch (Exception e) when (!(e is InvalidDataException)) {
                                             // it's ok
                                         }
                                     }

@@ -71,7 +71,8 @@ namespace A1Transform {
             this.PumpUntil(() => this.Status != "Проверка программы...", 5);
         }
 
-        private string Run(byte start, byte device, byte address, int length) {
+        // Runs find and transform; meanwhile is called at each turn of the message loop.
+        private string Run(byte start, byte device, byte address, int length, Action meanwhile) {
             this._hub = new Hub(device, 113);
             this._hub.Start();
             this.Choose(Image(length, address));
@@ -80,7 +81,10 @@ namespace A1Transform {
             this.Get<NumericUpDown>("BusAddressUpDown").Value = start;
             this.Get<Button>("button2").PerformClick();
             Label result = this.Get<Label>("label4");
-            this.PumpUntil(() => result.Text.EndsWith(".") && !result.Text.StartsWith("Кратко") && this.Get<Button>("button2").Text == "Найти...", 180);
+            this.PumpUntil(() => {
+                meanwhile();
+                return result.Text.EndsWith(".") && !result.Text.StartsWith("Кратко") && this.Get<Button>("button2").Text == "Найти...";
+            }, 180);
             return result.Text;
         }
 
@@ -111,7 +115,17 @@ namespace A1Transform {
         [Test]
         public void FoundDeviceIsTransformed() {
             byte[] image = Image(320, 3);
-            Assert.AreEqual("Трансформирован в A1D, адрес 3.", this.Run(2, 3, 3, 320));
+            // the hub answers the first status poll after MPC only after the receive timeout
+            bool held = false;
+            Assert.AreEqual("Трансформирован в A1D, адрес 3.", this.Run(2, 3, 3, 320, () => {
+                if (!held && this.Get<Label>("label4").Text.StartsWith("Кратко")) {
+                    held = true;
+                    Thread.Sleep(100);
+                    lock (this._hub) {
+                        Thread.Sleep(1500);
+                    }
+                }
+            }));
             Assert.AreEqual("Операция выполнена.", this.Status);
             CollectionAssert.AreEqual(image.Take(319), this._hub.Memory.Take(319));
         }
@@ -120,7 +134,7 @@ namespace A1Transform {
         public void DeviceAtZeroIsReanimated() {
             CheckBox reanimate = this.Get<CheckBox>("ReanimateCheckBox");
             reanimate.Checked = true;
-            Assert.AreEqual("Реанимирован A1D, адрес 5.", this.Run(0, 0, 5, 320));
+            Assert.AreEqual("Реанимирован A1D, адрес 5.", this.Run(0, 0, 5, 320, () => { }));
         }
 
         [Test]
@@ -143,11 +157,20 @@ namespace A1Transform {
         }
 
         [Test]
-        public void RefusedBlockRestoresPassport() {
-            Assert.AreEqual("Сбой трансформации.", this.Run(3, 3, 3, 66000));
+        public void FailedProgrammingRestoresPassport() {
+            Assert.AreEqual("Сбой трансформации.", this.Run(3, 3, 3, 66000, () => { }));
             Assert.AreEqual(113, this._hub.Memory[254]);
             Assert.AreEqual(3, this._hub.Memory[253]);
             Assert.AreEqual(Image(66000, 3)[65535], this._hub.Memory[65535]);
+            // in a new window with a new hub, a written byte that the memory no longer holds fails the check
+            this.Close();
+            this.Open();
+            Assert.AreEqual("Сбой трансформации.", this.Run(3, 3, 3, 320, () => {
+                if (this.Status == "Проверка...") {
+                    this._hub.Memory[100] = 0;
+                }
+            }));
+            Assert.AreEqual(113, this._hub.Memory[254]);
         }
 
         private void Search(byte start) {
