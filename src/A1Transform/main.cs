@@ -218,7 +218,7 @@ namespace A1Transform {
                     if (this._link == null || !this._link.Connected) {
                         this._cryptomode = false;
                         b.Clear();
-                        this.Send(iPAddress, cmd1);
+                        this.Send(iPAddress, HubSetWorkIPBytes);
                         for (; attempts < this.count; attempts++) {
                             try {
                                 b.AddRange(this.Receive());
@@ -242,7 +242,7 @@ namespace A1Transform {
                         }
                         foundcollector = false;
                         b.Clear();
-                        this.Send(iPAddress, cmd2);
+                        this.Send(iPAddress, HubSetOperatingModeZeroArgs);
                         attempts = 0;
                         for (; attempts < this.count; attempts++) {
                             try {
@@ -268,7 +268,7 @@ namespace A1Transform {
                         foundcollector = false;
                         for (int i = 0; i < this.count; i++) {
                             b.Clear();
-                            this.Send(iPAddress, cmd3);
+                            this.Send(iPAddress, HubGetStatusBytes);
                             bool foundopmode = false;
                             attempts = 0;
                             for (; attempts < this.count; attempts++) {
@@ -1225,9 +1225,7 @@ namespace A1Transform {
         private static byte[] HubClearDeviceList = new byte[] { 0x00, 0x00, 0x00, 0x00, 0x46, 0x43, 0x4C };
         private static byte[] HubSetOperatingMode = new byte[] { 0x00, 0x00, 0x00, 0x00, 0x4D, 0x53, 0x43 };
         private static byte[] HubResponseOK = new byte[] { 0x43, 0x06, 0x00, 0x00, 0x00, 0x00, 0x00, 0x41, 0x76 };
-        private static byte[] cmd1 = new byte[] { 0x00, 0x00, 0x00, 0x00, 0x53, 0x56, 0x49 };
-        private static byte[] cmd2 = new byte[] { 0x00, 0x00, 0x00, 0x00, 0x4D, 0x53, 0x43, 0x00, 0x00, 0x00, 0x00 };
-        private static byte[] cmd3 = new byte[] { 0x00, 0x00, 0x00, 0x00, 0x47, 0x53, 0x54 };
+        private static byte[] HubSetOperatingModeZeroArgs = new byte[] { 0x00, 0x00, 0x00, 0x00, 0x4D, 0x53, 0x43, 0x00, 0x00, 0x00, 0x00 };
 
 
         private Dictionary<byte, DeviceTypeDesc> FirmwareToDesc = new Dictionary<byte, DeviceTypeDesc>();
