@@ -17,7 +17,7 @@ namespace A1Transform {
         private int _connecttimeout = 10000;
         private byte[] _programdata;
         private uint _loadaddress;
-        private int count = 5;
+        private int _attemptcount = 5;
         private bool _programloaded;
         private bool _searchallowed;
         private bool _hardwareinoperation;
@@ -147,24 +147,24 @@ namespace A1Transform {
                         // remove crc
                         this._programdata = this._programdata.Take(this._programdata.Length - 1).ToArray();
 
-                        byte[] _lab = new byte[4];
-                        byte[] _pab = new byte[4];
-                        byte[] _lsb = new byte[4];
+                        byte[] loadaddressbytes = new byte[4];
+                        byte[] programaddressbytes = new byte[4];
+                        byte[] programsizebytes = new byte[4];
 
                         if (this._le) {
-                            this._programdata.Skip(57).Take(3).ToArray().CopyTo(_lab, 0);
-                            this._programdata.Skip(60).Take(2).ToArray().CopyTo(_pab, 0);
-                            this._programdata.Skip(62).Take(2).ToArray().CopyTo(_lsb, 0);
+                            this._programdata.Skip(57).Take(3).ToArray().CopyTo(loadaddressbytes, 0);
+                            this._programdata.Skip(60).Take(2).ToArray().CopyTo(programaddressbytes, 0);
+                            this._programdata.Skip(62).Take(2).ToArray().CopyTo(programsizebytes, 0);
                         }
                         else {
-                            this._programdata.Skip(57).Take(3).Reverse().ToArray().CopyTo(_lab, 1);
-                            this._programdata.Skip(60).Take(2).Reverse().ToArray().CopyTo(_pab, 2);
-                            this._programdata.Skip(62).Take(2).Reverse().ToArray().CopyTo(_lsb, 2);
+                            this._programdata.Skip(57).Take(3).Reverse().ToArray().CopyTo(loadaddressbytes, 1);
+                            this._programdata.Skip(60).Take(2).Reverse().ToArray().CopyTo(programaddressbytes, 2);
+                            this._programdata.Skip(62).Take(2).Reverse().ToArray().CopyTo(programsizebytes, 2);
                         }
 
-                        this._loadaddress = BitConverter.ToUInt32(_lab, 0);
-                        uint programaddress = BitConverter.ToUInt32(_pab, 0);
-                        int programsize = (int)BitConverter.ToUInt32(_lsb, 0);
+                        this._loadaddress = BitConverter.ToUInt32(loadaddressbytes, 0);
+                        uint programaddress = BitConverter.ToUInt32(programaddressbytes, 0);
+                        int programsize = (int)BitConverter.ToUInt32(programsizebytes, 0);
 
                         if ((int)programaddress + programsize + 65 != fs.Length) {
                             throw new InvalidDataException();
@@ -207,7 +207,7 @@ namespace A1Transform {
             }
         }
 
-        private bool ProbeHardware(IPAddress iPAddress, decimal p) {
+        private bool ProbeHardware(IPAddress iPAddress, decimal busaddress) {
             bool r = false;
             List<byte> b = new List<byte>();
             int attempts = 0;
@@ -219,7 +219,7 @@ namespace A1Transform {
                         this._cryptomode = false;
                         b.Clear();
                         this.Send(iPAddress, HubSetWorkIPBytes);
-                        for (; attempts < this.count; attempts++) {
+                        for (; attempts < this._attemptcount; attempts++) {
                             try {
                                 b.AddRange(this.Receive());
                             }
@@ -244,7 +244,7 @@ namespace A1Transform {
                         b.Clear();
                         this.Send(iPAddress, HubSetOperatingModeZeroArgs);
                         attempts = 0;
-                        for (; attempts < this.count; attempts++) {
+                        for (; attempts < this._attemptcount; attempts++) {
                             try {
                                 b.AddRange(this.Receive());
                             }
@@ -266,12 +266,12 @@ namespace A1Transform {
                             return false;
                         }
                         foundcollector = false;
-                        for (int i = 0; i < this.count; i++) {
+                        for (int i = 0; i < this._attemptcount; i++) {
                             b.Clear();
                             this.Send(iPAddress, HubGetStatusBytes);
                             bool foundopmode = false;
                             attempts = 0;
-                            for (; attempts < this.count; attempts++) {
+                            for (; attempts < this._attemptcount; attempts++) {
                                 try {
                                     b.AddRange(this.Receive());
                                 }
@@ -308,7 +308,7 @@ namespace A1Transform {
                     byte[] probecmd = new byte[] { (byte)this.BusAddressUpDown.Value, 0x04, 0x04, 0x01, 0xFE };
                     this.Send(iPAddress, AddXorCS(probecmd));
                     attempts = 0;
-                    for (; attempts < this.count; attempts++) {
+                    for (; attempts < this._attemptcount; attempts++) {
                         try {
                             b.AddRange(this.Receive());
                         }
@@ -340,7 +340,7 @@ namespace A1Transform {
                     b.Clear();
                     this.Send(iPAddress, MakeLBusPacket(new byte[] { (byte)this.BusAddressUpDown.Value, 0x04, 0x05, 250, 0 }));
                     attempts = 0;
-                    for (; attempts < this.count; attempts++) {
+                    for (; attempts < this._attemptcount; attempts++) {
                         try {
                             b.AddRange(this.Receive());
                         }
@@ -375,19 +375,19 @@ namespace A1Transform {
                 if (this._link != null && this._link.Connected) {
                     this._link.Close();
                 }
-                Socket ITC = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+                Socket link = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
                 DateTime bd = DateTime.Now;
-                IAsyncResult iar = ITC.BeginConnect(new IPEndPoint(iPAddress, 1001), new AsyncCallback(this.ConnectCallback), ITC);
+                IAsyncResult iar = link.BeginConnect(new IPEndPoint(iPAddress, 1001), new AsyncCallback(this.ConnectCallback), link);
                 iar.AsyncWaitHandle.WaitOne(this._connecttimeout, true);
-                if (ITC.Connected) {
+                if (link.Connected) {
                     DateTime ed = DateTime.Now;
                     int diff = (int)ed.Subtract(bd).TotalMilliseconds;
-                    ITC.SendTimeout = this._connecttimeout = (diff > 500) ? diff : 500;
-                    ITC.ReceiveTimeout = this._connecttimeout;
-                    this._link = ITC;
+                    link.SendTimeout = this._connecttimeout = (diff > 500) ? diff : 500;
+                    link.ReceiveTimeout = this._connecttimeout;
+                    this._link = link;
                 }
                 else {
-                    ITC.Close();
+                    link.Close();
                     throw new SocketException();
                 }
             }
@@ -422,13 +422,13 @@ namespace A1Transform {
         private byte[][] ExtractPackets(byte[] rb) {
             int n = 0;
             byte[] ran = null;
-            List<byte[]> tt = new List<byte[]>();
+            List<byte[]> packets = new List<byte[]>();
             while (rb != null && n < rb.Length) {
                 if (((rb[n] == 0x41) || (rb[n] == 0x43) || (rb[n] == 0x4E)) && (n + 3 < rb.Length)) {
                     int psize = BitConverter.ToUInt16(rb, n + 1);
                     if (psize + n + 2 < rb.Length) {
                         ran = rb.Skip(n).Take(psize + 3).ToArray();
-                        tt.Add(ran);
+                        packets.Add(ran);
                         n = n + psize + 3;
                     }
                     else {
@@ -439,7 +439,7 @@ namespace A1Transform {
                     break;
                 }
             }
-            return tt.ToArray();
+            return packets.ToArray();
         }
 
         private bool IntelCSValid(IEnumerable<byte> data) {
@@ -996,12 +996,12 @@ namespace A1Transform {
 
         private void RestoreDevicePassport() {
             try {
-                List<byte> non_native_response = new List<byte>(new byte[] { (byte)this._curraddr, 0x05, 250, 0 });
+                List<byte> passportpacket = new List<byte>(new byte[] { (byte)this._curraddr, 0x05, 250, 0 });
                 this._currpass[0] = (byte)(this._currpass[0] & 0x7F);
                 this._currpass[3] = (byte)this._curraddr;
                 this._currpass[4] = this._currtype;
-                non_native_response.AddRange(this._currpass);
-                byte[] rb = MakeLBusPacket(non_native_response.ToArray());
+                passportpacket.AddRange(this._currpass);
+                byte[] rb = MakeLBusPacket(passportpacket.ToArray());
                 this.Send(IPAddress.Parse(this.GetControlText(this.IPTextBox)), rb);
                 byte[] rs = this.Receive();
                 foreach (byte[] packet in this.ExtractPackets(rs)) {
@@ -1139,7 +1139,7 @@ namespace A1Transform {
                     bool foundpacket = false;
                     b.Clear();
                     this.Send(iPAddress, data);
-                    for (int i = 0; i < this.count; i++) {
+                    for (int i = 0; i < this._attemptcount; i++) {
                         try {
                             b.AddRange(this.Receive());
                         }
