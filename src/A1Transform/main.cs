@@ -170,7 +170,7 @@ namespace A1Transform {
                             throw new InvalidDataException();
                         }
 
-                        this.textBox2.Text = System.IO.Path.GetFileName(this.FD.FileName);
+                        this.textBox2.Text = Path.GetFileName(this.FD.FileName);
 
                         this.toolStripStatusLabel1.Text = "Проверка программы...";
                         new Thread(() => {
@@ -208,7 +208,6 @@ namespace A1Transform {
         }
 
         private bool ProbeHardware(IPAddress iPAddress, decimal busaddress) {
-            bool r = false;
             List<byte> b = new List<byte>();
             int attempts = 0;
             bool foundcollector = false;
@@ -321,8 +320,6 @@ namespace A1Transform {
                                 this._devicedesc = this.FirmwareToDesc[desc];
                                 this._curraddr = (int)this.BusAddressUpDown.Value;
                                 this._currtype = desc;
-                                this._isc.Post((object a) => {
-                                }, null);
                                 this.toolStripStatusLabel1.Text = (this.ReanimateCheckBox.Checked) ? "Подключено устройство." : string.Format("Подключено устройство {0}.", this._devicedesc.Name);
                                 foundcollector = true;
                                 break;
@@ -367,7 +364,7 @@ namespace A1Transform {
                 catch {
                 }
             }
-            return r;
+            return false;
         }
 
         private void Send(IPAddress iPAddress, byte[] data) {
@@ -411,8 +408,7 @@ namespace A1Transform {
 
         private byte[] Receive() {
             byte[] b = new byte[1500];
-            int bc = 0;
-            bc = this._link.Receive(b, b.Length, 0);
+            int bc = this._link.Receive(b, b.Length, 0);
             if (bc == 0) {
                 throw new SocketException();
             }
@@ -421,14 +417,12 @@ namespace A1Transform {
 
         private byte[][] ExtractPackets(byte[] rb) {
             int n = 0;
-            byte[] ran = null;
             List<byte[]> packets = new List<byte[]>();
             while (rb != null && n < rb.Length) {
                 if (((rb[n] == 0x41) || (rb[n] == 0x43) || (rb[n] == 0x4E)) && (n + 3 < rb.Length)) {
                     int psize = BitConverter.ToUInt16(rb, n + 1);
                     if (psize + n + 2 < rb.Length) {
-                        ran = rb.Skip(n).Take(psize + 3).ToArray();
-                        packets.Add(ran);
+                        packets.Add(rb.Skip(n).Take(psize + 3).ToArray());
                         n = n + psize + 3;
                     }
                     else {
@@ -611,8 +605,6 @@ namespace A1Transform {
                 if (!this.ReanimateCheckBox.Checked) {
                     this.BusAddressUpDown.Enabled = true;
                 }
-                this._isc.Post((object a) => {
-                }, null);
                 this.toolStripStatusLabel1.Text = e.Message;
                 this.ProgressUIBlock.Enabled = false;
             }
@@ -655,7 +647,6 @@ namespace A1Transform {
                             this.button2.Enabled = true;
                             this.label4.Text = "Кратко замкните контакт сброса.";
                         }, null);
-                        rb = null;
                         rb = this.SendArray(iPAddress, new byte[] { 0x00, 0x00, 0x00, 0x00, 0x4D, 0x50, 0x43, (byte)this.BusAddressUpDown.Value, this._devicedesc.HubType, 0x00, 0x00 }, 0x43);
                         if (rb.SequenceEqual(HubResponseOK)) {
                             this._eventwait = true;
@@ -1017,7 +1008,7 @@ namespace A1Transform {
         }
 
         private byte[] SendArray(IPAddress iPAddress, byte[] data, byte expected) {
-            byte[] lastPacket = lastPacket = null;
+            byte[] lastPacket = null;
             List<byte> b = new List<byte>();
             bool foundpacketsize = false, waitforprogmode = false;
             for (int j = 0; j < 2; j++) {
@@ -1147,11 +1138,9 @@ namespace A1Transform {
                         }
                         foreach (byte[] packet in this.ExtractPackets(b.ToArray())) {
                             if (packet[0] == 0x43) {
-                                {
-                                    foundpacket = true;
-                                    lastPacket = packet.ToArray();
-                                    break;
-                                }
+                                foundpacket = true;
+                                lastPacket = packet.ToArray();
+                                break;
                             }
                         }
                         if (foundpacket) {
